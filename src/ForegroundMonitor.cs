@@ -54,7 +54,7 @@ internal static class FilterPolicy
             // window must be on this display.
             bool foregroundMatch = !foreground.IsDesktop
                 && MatchesApp(rule.ProcessName, foreground.ProcessName)
-                && (rule.Condition == ExclusionCondition.AnyForWindow || foreground.IsFullscreen)
+                && (rule.Condition == ExclusionCondition.Always || foreground.IsFullscreen)
                 && (rule.Scope == ExclusionScope.AllDisplays || activeMonitor);
             // Other windows count only when fullscreen, whatever the rule's condition.
             bool backgroundMatch = windows is not null && windows.Any(window =>
@@ -125,8 +125,8 @@ internal static class FilterPolicy
         {
             // For process "game.exe", both "C:\\x\\game.exe" (by file name) and "game" (by name
             // without extension) match.
-            bool excluded = exclusions.Split(['\r', '\n'],
-                    StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            bool excluded = exclusions.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                .Select(item => item.Trim()).Where(item => item.Length > 0)
                 .Any(item => string.Equals(Path.GetFileName(item.Trim('"')), process, StringComparison.OrdinalIgnoreCase) ||
                              string.Equals(item, Path.GetFileNameWithoutExtension(process), StringComparison.OrdinalIgnoreCase));
             if (excluded) return new(false, "Gepauzeerd voor uitgesloten app: " + process);
@@ -186,6 +186,51 @@ internal sealed partial class ForegroundMonitor : IDisposable
 
     public static ForegroundInfo Read() => ReadWindow(GetForegroundWindow());
     public static nint CaptureWindow() => GetForegroundWindow();
+
+    /// <summary>
+    /// The desktop counts as known without a process; any other window whose process can't be
+    /// read is unknown.
+    /// </summary>
+    public static ForegroundInfo ReadWindow(nint hwnd)
+    {
+        if (hwnd == nint.Zero) return new("", false, false, false);
+        var className = new StringBuilder(256);
+        GetClassName(hwnd, className, className.Capacity);
+        if (hwnd == GetShellWindow() || className.ToString() is "Progman" or "WorkerW") return new("", false, true, true);
+        string process;
+        try
+        {
+            GetWindowThreadProcessId(hwnd, out uint processId);
+            using var owner = System.Diagnostics.Process.GetProcessById((int)processId);
+            process = owner.ProcessName;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            return new("", false, false, false);
+        }
+        // Attribute 9 is the frame as drawn, without the invisible resize border.
+        if (DwmGetWindowAttribute(hwnd, 9, out NativeRect rect, Marshal.SizeOf<NativeRect>()) != 0 && !GetWindowRect(hwnd, out rect))
+            return new(process, false, false, true);
+        var screen = Screen.FromRectangle(Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom));
+        var monitor = new WindowBounds(screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Right, screen.Bounds.Bottom);
+        bool hasCaption = (GetWindowStyle(hwnd, -16) & 0xC00000) == 0xC00000;    // GWL_STYLE, WS_CAPTION
+        return new(process, FilterPolicy.IsFullscreen(rect.Bounds, monitor, IsZoomed(hwnd), hasCaption), false, true, screen.DeviceName);
+    }
+
+    /// <summary>Visible top-level windows with a title, the desktop and unknown processes left out.</summary>
+    public static IReadOnlyList<ApplicationWindow> ReadWindows()
+    {
+        List<ApplicationWindow> windows = [];
+        EnumWindows((hwnd, _) =>
+        {
+            var title = new StringBuilder(256);
+            if (!IsWindowVisible(hwnd) || GetWindowText(hwnd, title, title.Capacity) == 0) return true;
+            var info = ReadWindow(hwnd);
+            if (info.IsKnown && !info.IsDesktop) windows.Add(new(info.ProcessName, title.ToString(), info.IsFullscreen, info.DisplayDeviceName));
+            return true;
+        }, nint.Zero);
+        return windows;
+    }
     public void Dispose()
     {
         if (foregroundHook != nint.Zero) UnhookWinEvent(foregroundHook);
@@ -196,25 +241,32 @@ internal sealed partial class ForegroundMonitor : IDisposable
 
     [DllImport("user32.dll")]
     private static extern nint SetWinEventHook(uint min, uint max, nint module, WinEventProc callback, uint process, uint thread, uint flags);
-    [LibraryImport("user32.dll")]
+    [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool UnhookWinEvent(nint hook);
-    [LibraryImport("user32.dll")]
-    private static partial nint GetForegroundWindow();
-    [LibraryImport("user32.dll")]
-    private static partial nint GetShellWindow();
-    [LibraryImport("user32.dll")]
-    private static partial uint GetWindowThreadProcessId(nint hwnd, out uint processId);
-    [LibraryImport("user32.dll")]
+    private static extern bool UnhookWinEvent(nint hook);
+    [DllImport("user32.dll")]
+    private static extern nint GetForegroundWindow();
+    [DllImport("user32.dll")]
+    private static extern nint GetShellWindow();
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
+    [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetWindowRect(nint hwnd, out NativeRect rect);
-    [LibraryImport("user32.dll")]
+    private static extern bool GetWindowRect(nint hwnd, out NativeRect rect);
+    [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool IsZoomed(nint hwnd);
-    [LibraryImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static partial nint GetWindowStyle(nint hwnd, int index);
-    [LibraryImport("dwmapi.dll")]
-    private static partial int DwmGetWindowAttribute(nint hwnd, uint attribute, out NativeRect rect, int size);
+    private static extern bool IsZoomed(nint hwnd);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
+    private static extern nint GetWindowStyle(nint hwnd, int index);
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmGetWindowAttribute(nint hwnd, uint attribute, out NativeRect rect, int size);
+    private delegate bool EnumWindowsProc(nint hwnd, nint parameter);
+    [DllImport("user32.dll")]
+    private static extern bool EnumWindows(EnumWindowsProc callback, nint parameter);
+    [DllImport("user32.dll")]
+    private static extern bool IsWindowVisible(nint hwnd);
+    [DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = CharSet.Unicode)]
+    private static extern int GetWindowText(nint hwnd, StringBuilder text, int max);
     [DllImport("user32.dll", EntryPoint = "GetClassNameW", CharSet = CharSet.Unicode)]
     private static extern int GetClassName(nint hwnd, StringBuilder name, int max);
 }

@@ -24,7 +24,7 @@ internal sealed class GammaRecoveryStore : IGammaRecoveryStore, IDisposable
     /// + 3072 = 3080 bytes; the SHA-256 hash after it makes SlotSize 3112.
     /// </summary>
     internal const int PayloadSize = sizeof(long) + 768 * sizeof(ushort) * 2;
-    internal const int SlotSize = PayloadSize + SHA256.HashSizeInBytes;
+    internal const int SlotSize = PayloadSize + 32;
     private readonly byte[] buffer = new byte[SlotSize];
     private FileStream? stream;
     private ushort[]? baseline;

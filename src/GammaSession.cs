@@ -7,19 +7,19 @@ internal interface IGammaBackend
     /// <summary>
     /// Backends that need no frame return null; the using statements accept a null resource.
     /// </summary>
-    IDisposable? BeginFrame() => null;
+    IDisposable? BeginFrame();
 }
 
 internal interface IDisplayColorSession : IDisposable
 {
     void Apply(int kelvin);
 
-    void Apply(ColorFrame frame) => Apply((int)Math.Round(frame.Kelvin));
-    void Prepare() { }
+    void Apply(ColorFrame frame);
+    void Prepare();
     bool Restore();
     void Retry();
     string? BlockedReason { get; }
-    long FrameSequence => 0;
+    long FrameSequence { get; }
 }
 
 internal sealed class GammaSession : IDisplayColorSession
