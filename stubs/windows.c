@@ -164,7 +164,7 @@ int32_t DwmGetWindowAttribute(intptr_t hwnd, uint32_t attribute, void *value, in
 
 /* ---- kernel32 ---- */
 
-intptr_t CreateWaitableTimerExW(void *attributes, const wchar16 *name, uint32_t flags, uint32_t access)
+intptr_t CreateWaitableTimerEx(void *attributes, const wchar16 *name, uint32_t flags, uint32_t access)
 {
     return 0;   /* no timer: FramePacer waits plainly */
 }
