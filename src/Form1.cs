@@ -94,25 +94,22 @@ public class Form1 : Form
     {
         if (snapshot is null) return;
         updating = true;
-        if (!displayGrid.IsCurrentCellInEditMode)
+        if (displayGrid.Rows.Count != snapshot.Displays.Count)
         {
-            if (displayGrid.Rows.Count != snapshot.Displays.Count)
-            {
-                displayGrid.Rows.Clear();
-                foreach (var display in snapshot.Displays) displayGrid.Rows.Add(false, "", "", "", "", "");
-            }
-            for (var index = 0; index < snapshot.Displays.Count; index++)
-            {
-                var display = snapshot.Displays[index];
-                var row = displayGrid.Rows[index];
-                row.Tag = display;
-                SetCell(row, 0, settings.ExcludedDisplayIds.Contains(display.Id, StringComparer.OrdinalIgnoreCase));
-                SetCell(row, 1, display.Name);
-                SetCell(row, 2, $"{display.Width} × {display.Height}");
-                SetCell(row, 3, display.Primary ? "Ja" : "");
-                SetCell(row, 4, state.States.TryGetValue(display.Id, out var status) ? status : "");
-                SetCell(row, 5, state.Temperatures.TryGetValue(display.Id, out var kelvin) ? $"{kelvin} K" : "");
-            }
+            displayGrid.Rows.Clear();
+            if (snapshot.Displays.Count > 0) displayGrid.Rows.Add(snapshot.Displays.Count);
+        }
+        for (var index = 0; index < snapshot.Displays.Count; index++)
+        {
+            var display = snapshot.Displays[index];
+            var row = displayGrid.Rows[index];
+            row.Tag = display;
+            SetCell(row, 0, settings.ExcludedDisplayIds.Contains(display.Id, StringComparer.OrdinalIgnoreCase));
+            SetCell(row, 1, display.Name);
+            SetCell(row, 2, $"{display.Width} × {display.Height}");
+            SetCell(row, 3, display.Primary ? "Ja" : "");
+            SetCell(row, 4, state.States.TryGetValue(display.Id, out var status) ? status : "");
+            SetCell(row, 5, state.Temperatures.TryGetValue(display.Id, out var kelvin) ? $"{kelvin} K" : "");
         }
         updating = false;
         problemsLabel.Text = string.Join(Environment.NewLine, state.Problems.Append(writer.Error).OfType<string>());

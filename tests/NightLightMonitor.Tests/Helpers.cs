@@ -44,8 +44,8 @@ internal sealed class Rig
 
     public ushort[] RampOf(string id) => (Ramps.TryGetValue(id, out var backend) ? backend.Ramp : FakeGamma.Linear).ToArray();
 
-    public IReadOnlyDictionary<string, string> Update(AppSettings settings, ForegroundInfo? foreground = null, bool otherFilterRunning = false)
-        => Controller.Update(Displays, settings, foreground ?? Desktop, otherFilterRunning, []);
+    public IReadOnlyDictionary<string, string> Update(AppSettings settings, ForegroundInfo? foreground = null)
+        => Controller.Update(Displays, settings, foreground ?? Desktop, false, []);
 
     /// <summary>Updates once to start the fade and once after it has ended.</summary>
     public IReadOnlyDictionary<string, string> Settle(AppSettings settings, ForegroundInfo? foreground = null)
