@@ -44,6 +44,7 @@ internal sealed class DesktopOutput(Func<IDisplayColorSession> create, Func<long
         if (isCurrent?.Invoke() == false) return states;
         var now = clock();
         // A new transition starts from 6500 K and eases toward the set temperature.
+        var fresh = transition is null;
         transition ??= new(6500);
         transition.Retarget(settings.Temperature, settings.TransitionSeconds, now);
         var frame = transition.Sample(now);
@@ -59,8 +60,9 @@ internal sealed class DesktopOutput(Func<IDisplayColorSession> create, Func<long
         if (failure is null && applied) transition.Confirm(frame);
         var result = failure?.Message ?? runner.BlockedReason ?? (transition.IsComplete ? "Filter actief"
             : $"Overgang: {frame.Kelvin:F0} K → {settings.Temperature} K");
-        // After a failure the transition is dropped so the next update prepares the session again.
-        if (failure is not null) transition = null;
+        // After a failure, or a first frame that a newer update skipped, the transition is dropped so
+        // the next update prepares the session again.
+        if (failure is not null || fresh && !applied) transition = null;
         foreach (var id in displayIds) states[id] = result;
         return states;
     }

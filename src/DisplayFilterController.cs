@@ -151,7 +151,6 @@ sealed class DisplayFilterController : IDisposable
                 // A new transition starts at 6500 K, taken as the unfiltered colour, and fades
                 // from there to the target.
                 transition = new TemperatureTransition(6500);
-                transitions.Add(display.Id, transition);
             }
             // Retargeting on each call lets a changed temperature or duration bend the running
             // fade instead of restarting it.
@@ -173,8 +172,8 @@ sealed class DisplayFilterController : IDisposable
         committed = isCurrent == null || isCurrent();
         startFrame.Set();
         Task.WhenAll(operations.Select(item => item.Task)).GetAwaiter().GetResult();
-        // Nothing was applied, so transitions are neither confirmed nor removed and status carries
-        // only the restore results.
+        // Nothing was applied, so transitions are neither stored, confirmed nor removed and status
+        // carries only the restore results.
         if (!committed) return status;
         foreach ((DisplayInfo display, TemperatureTransition transition, ColorFrame frame, Task<Exception?> task) in operations)
         {
@@ -185,6 +184,7 @@ sealed class DisplayFilterController : IDisposable
             // Only frames that reached the display count as applied, so AppliedTemperatures never
             // reports a colour that failed to appear.
             transition.Confirm(frame);
+            transitions[display.Id] = transition;
             status[display.Id] = sessions[display.Id].BlockedReason ?? (transition.IsComplete ? "Filter actief" : $"Overgang: {frame.Kelvin:F0} K → {settings.Temperature} K");
         }
         // Runs only after a committed pass, so a display that vanished in a superseded call keeps
