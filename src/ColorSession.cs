@@ -38,8 +38,6 @@ internal sealed record RecoveryState(float[] Original, float[] Applied, float[]?
 
 internal sealed class ColorSession(IColorBackend backend, IRecoveryStore recovery) : IDisposable
 {
-    private IColorBackend backend = backend;
-    private IRecoveryStore recovery = recovery;
     private ColorMatrix? original, last;
     private bool recovered;
     public string? BlockedReason { get; private set; }
@@ -87,11 +85,11 @@ internal sealed class ColorSession(IColorBackend backend, IRecoveryStore recover
         var saved = recovery.Read();
         if (saved is not null)
         {
-            var saidOriginal = new ColorMatrix(saved.Original);
+            var savedOriginal = new ColorMatrix(saved.Original);
             var applied = new ColorMatrix(saved.Applied);
             // Restores only if the saved applied matrix is still on screen; otherwise the saved
             // state is discarded without writing.
-            if (backend.Read().Matches(applied)) WriteVerified(saidOriginal);
+            if (backend.Read().Matches(applied)) WriteVerified(savedOriginal);
             recovery.Clear();
         }
         recovered = true;

@@ -57,7 +57,7 @@ internal sealed class DesktopColorSession(IColorBackend backend, IRecoveryStore 
         {
             BlockedReason = "De desktopkleurinstelling is niet bevestigd. Het filter is gepauzeerd. " + exception.Message;
             try { Restore(); }
-            catch (InvalidOperationException exception2) { BlockedReason += " Herstel niet bevestigd: " + exception2.Message; }
+            catch (InvalidOperationException restoreException) { BlockedReason += " Herstel niet bevestigd: " + restoreException.Message; }
             throw new InvalidOperationException(BlockedReason, exception);
         }
     }
