@@ -3,7 +3,7 @@ namespace NightLightMonitor;
 /// <summary>Channel factors between 0 and 1 for one colour temperature; 6500 K is 1, 1, 1.</summary>
 internal readonly record struct ColorFrame(double Kelvin, double Red, double Green, double Blue)
 {
-    private static readonly (double Red, double Green, double Blue) Daylight = BlackBody(6500);
+    private static readonly (double Red, double Green, double Blue) Daylight = BlackBody(ColorTemperatures.Maximum);
 
     public static ColorFrame FromKelvin(double kelvin)
     {

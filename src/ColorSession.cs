@@ -22,7 +22,7 @@ internal sealed class ColorMatrix
     /// may not be bit-identical to those written.
     /// </summary>
     public bool Matches(ColorMatrix other) => values.Zip(other.values).All(pair => Math.Abs(pair.Item1 - pair.Item2) <= 0.00001f);
-    public ColorMatrix WithTemperature(int kelvin) { if (kelvin is < 1200 or > 6500) throw new ArgumentOutOfRangeException(nameof(kelvin)); return WithColor(ColorFrame.FromKelvin(kelvin)); }
+    public ColorMatrix WithTemperature(int kelvin) { if (kelvin is < ColorTemperatures.Minimum or > ColorTemperatures.Maximum) throw new ArgumentOutOfRangeException(nameof(kelvin)); return WithColor(ColorFrame.FromKelvin(kelvin)); }
     public ColorMatrix WithColor(ColorFrame color)
     {
         if (!double.IsFinite(color.Red) || !double.IsFinite(color.Green) || !double.IsFinite(color.Blue) || color.Red is < 0 or > 1 || color.Green is < 0 or > 1 || color.Blue is < 0 or > 1) throw new ArgumentOutOfRangeException(nameof(color));

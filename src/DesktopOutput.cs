@@ -45,7 +45,7 @@ internal sealed class DesktopOutput(Func<IDisplayColorSession> create, Func<long
         var now = clock();
         // A new transition starts from 6500 K and eases toward the set temperature.
         var fresh = transition is null;
-        transition ??= new(6500);
+        transition ??= new(ColorTemperatures.Maximum);
         transition.Retarget(settings.Temperature, settings.TransitionSeconds, now);
         var frame = transition.Sample(now);
         var applied = false;

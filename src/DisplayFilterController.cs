@@ -150,7 +150,7 @@ sealed class DisplayFilterController : IDisposable
             {
                 // A new transition starts at 6500 K, taken as the unfiltered colour, and fades
                 // from there to the target.
-                transition = new TemperatureTransition(6500);
+                transition = new TemperatureTransition(ColorTemperatures.Maximum);
             }
             // Retargeting on each call lets a changed temperature or duration bend the running
             // fade instead of restarting it.
