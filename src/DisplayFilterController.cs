@@ -117,7 +117,7 @@ sealed class DisplayFilterController : IDisposable
         // appearing later in the same foreground event.
         (DisplayInfo Display, Task<Exception?> Task)[] prepared = displays.Where(display => decisions[display.Id].Apply &&
             !transitions.ContainsKey(display.Id) &&
-            (!resumeAfter.TryGetValue(display.Id, out long waitUntil) || !(now() < waitUntil))).Select(display =>
+            (!resumeAfter.TryGetValue(display.Id, out long waitUntil) || now() >= waitUntil)).Select(display =>
             (display, GetSession(display).Execute(session => session.Prepare()))).ToArray();
         Task.WhenAll(prepared.Select(item => item.Task)).GetAwaiter().GetResult();
         Dictionary<string, string> preparationErrors = prepared.Where(item => item.Task.Result != null)

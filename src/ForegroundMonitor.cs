@@ -150,7 +150,7 @@ internal static class FilterPolicy
         => CoversMonitor(window, monitor) && !(maximized && hasCaption);
 }
 
-internal sealed partial class ForegroundMonitor : IDisposable
+internal sealed class ForegroundMonitor : IDisposable
 {
     [StructLayout(LayoutKind.Sequential)]
     private struct NativeRect { public int Left, Top, Right, Bottom;
